@@ -32,8 +32,10 @@ namespace SharkX4_Tools.Tests
             ManualResetEvent got = new ManualResetEvent(false);
             HidUsbCommunication.Evnet_ComComplete handler = (c, databuf, datalen) =>
             {
+                if (c != cmd) return;   // 板子打开时还发 CI_SetSysPram2
                 sent.WaitOne();
-                if (c == cmd) { answer = databuf; got.Set(); }
+                answer = databuf;
+                got.Set();
             };
             SGlobalVariable.mUsbCommunication.ComIsComplete += handler;
             send();
