@@ -196,9 +196,9 @@ namespace SharkX4_Tools
             SGlobalVariable.mUsbCommunication.UpdateRecData = null;
             do
             {
+                SGlobalVariable.mUsbCommunication.UpdateRecData = null;
                 SGlobalVariable.mUsbCommunication.SenderPackToUsart(ref sendRevDatacache, SGlobalVariable.CI_UpdataMC, sendRevDatacache.Length);
 
-                SGlobalVariable.mUsbCommunication.UpdateRecData = null;
                 for (i = 0; i < 10; i++)   // 0.1S 为一个单位设定超时时间（最大等待时间 = 0.1*10 = 1S ） 
                 {
                     if (SGlobalVariable.mUsbCommunication.UpdateRecData != null) break;
@@ -264,8 +264,7 @@ namespace SharkX4_Tools
 
 
 
-                IntPtr pout = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(SGlobalVariable.SysEEPRom, 0);
-                System.Runtime.InteropServices.Marshal.Copy(ParData, 0, pout, SGlobalVariable.SysEEPRom.Length*4);
+                Buffer.BlockCopy(ParData, 0, SGlobalVariable.SysEEPRom, 0, SGlobalVariable.SysEEPRom.Length*4);
             }
             catch (Exception)
             {

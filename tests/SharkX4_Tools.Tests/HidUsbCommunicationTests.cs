@@ -91,8 +91,8 @@ namespace SharkX4_Tools.Tests
             for (int i = 0; i < sLen; i++)
                 sendRevDatacache[i + 4] = (byte)(i * 7 + 3);
 
-            SGlobalVariable.mUsbCommunication.SenderPackToUsart(ref sendRevDatacache, SGlobalVariable.CI_UpdataMC, sendRevDatacache.Length);
             SGlobalVariable.mUsbCommunication.UpdateRecData = null;
+            SGlobalVariable.mUsbCommunication.SenderPackToUsart(ref sendRevDatacache, SGlobalVariable.CI_UpdataMC, sendRevDatacache.Length);
             for (int i = 0; i < 10 && SGlobalVariable.mUsbCommunication.UpdateRecData == null; i++)
                 Thread.Sleep(100);
 
