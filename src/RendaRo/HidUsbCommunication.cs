@@ -10,8 +10,8 @@ namespace RendaRo
     public class HidUsbCommunication
     {
         // 数据传送成功 校验成功后 将调用此事件
-        public delegate void Evnet_ComComplete(byte cmd, byte[] databuf, int datalen);
-        public event Evnet_ComComplete ComIsComplete;
+        public delegate void Event_ComComplete(byte cmd, byte[] databuf, int datalen);
+        public event Event_ComComplete ComIsComplete;
 
         // 最后一次 CI_UpdataMC 应答的数据
         public byte[] UpdateRecData;

@@ -20,7 +20,7 @@ namespace SharkX4_Tools
     public partial class MainWindow : Window
     {
         private System.ComponentModel.BackgroundWorker bw_UpdateFirmware;
-        private String FwFilePatch;
+        private String FwFilePath;
         private Boolean IsUpdateErr;
         private Boolean StopUpgrade;
         private byte[] ParData;
@@ -61,7 +61,7 @@ namespace SharkX4_Tools
         {
             SGlobalVariable.mUsbCommunication.Init(this);
             SGlobalVariable.mUsbCommunication.Open();
-            SGlobalVariable.mUsbCommunication.ComIsComplete += new HidUsbCommunication.Evnet_ComComplete(Evnet_IsComComplete);
+            SGlobalVariable.mUsbCommunication.ComIsComplete += new HidUsbCommunication.Event_ComComplete(Event_IsComComplete);
         }
 
         private void Button_Click_2(object sender, RoutedEventArgs e)
@@ -98,8 +98,8 @@ namespace SharkX4_Tools
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
-            FwFilePatch = fwpath.Content.ToString();
-            if(!File.Exists(FwFilePatch))
+            FwFilePath = fwpath.Content.ToString();
+            if(!File.Exists(FwFilePath))
             {
                 MessageBox.Show("File not exist");return;
             }
@@ -108,12 +108,12 @@ namespace SharkX4_Tools
         }
 
         // 数据传送成功 校验成功后 将调用此函数
-        public void Evnet_IsComComplete(byte cmd, byte[] databuf, int datalen)
+        public void Event_IsComComplete(byte cmd, byte[] databuf, int datalen)
         {
 
             if (this.Dispatcher.Thread != System.Threading.Thread.CurrentThread)
             {
-                this.Dispatcher.Invoke(new HidUsbCommunication.Evnet_ComComplete(Evnet_IsComComplete),cmd,databuf,datalen);
+                this.Dispatcher.Invoke(new HidUsbCommunication.Event_ComComplete(Event_IsComComplete),cmd,databuf,datalen);
                 return;
             }
 
@@ -174,7 +174,7 @@ namespace SharkX4_Tools
             }
         }
 
-        public Boolean MCUpgrade_SendData(ref byte[] fData, Int32 fLoc, Int32 wLoc, Int32 sLen, ref byte[] filestrem_rec)
+        public Boolean MCUpgrade_SendData(ref byte[] fData, Int32 fLoc, Int32 wLoc, Int32 sLen, ref byte[] filestream_rec)
         {
             byte[] sendRevDatacache = new byte[sLen + 1 + 4 + 1];
 
@@ -212,7 +212,7 @@ namespace SharkX4_Tools
                     for (i = 0; i < sLen; i++)
                     {
                         if (sendRevDatacache[i+4] != SGlobalVariable.mUsbCommunication.UpdateRecData[i+4]) cmpSuccess = false;
-                        filestrem_rec[i] = SGlobalVariable.mUsbCommunication.UpdateRecData[i +4];
+                        filestream_rec[i] = SGlobalVariable.mUsbCommunication.UpdateRecData[i +4];
                     }
                 }
 
@@ -228,7 +228,7 @@ namespace SharkX4_Tools
         public void UpdateFw_HID(byte[] fwdata_Dec)
         {
             int i;
-            byte[] filestrem_rec = new byte[1024];
+            byte[] filestream_rec = new byte[1024];
 
             byte[] Fdata;
             byte[] fwdata;
@@ -279,13 +279,13 @@ namespace SharkX4_Tools
                 writelong = fwdata.Length - writeLocation;
                 if (writelong > MaxBytesWriteVal)
                     writelong = MaxBytesWriteVal;
-                if (MCUpgrade_SendData(ref fwdata, writeLocation, writeLocation, writelong, ref filestrem_rec) == false)                //发送数据给HL              
+                if (MCUpgrade_SendData(ref fwdata, writeLocation, writeLocation, writelong, ref filestream_rec) == false)                //发送数据给HL              
                 {
                     IsUpdateErr = true;
                     return;
                 }
 
-                Array.Copy(filestrem_rec, 0, Fdata, writeLocation, writelong);
+                Array.Copy(filestream_rec, 0, Fdata, writeLocation, writelong);
 
                 writeLocation += writelong;
                 W_Pos = (double)writeLocation / (double)fwdata.Length;
@@ -316,7 +316,7 @@ namespace SharkX4_Tools
             try
             {
                 byte[] FW_FileData;
-                FW_FileData = File.ReadAllBytes(FwFilePatch);
+                FW_FileData = File.ReadAllBytes(FwFilePath);
                 IsUpdateErr = false;
                 UpdateFw_HID(FW_FileData);
                 return;

@@ -30,7 +30,7 @@ namespace SharkX4_Tools.Tests
             byte[] answer = null;
             ManualResetEvent sent = new ManualResetEvent(false);
             ManualResetEvent got = new ManualResetEvent(false);
-            HidUsbCommunication.Evnet_ComComplete handler = (c, databuf, datalen) =>
+            HidUsbCommunication.Event_ComComplete handler = (c, databuf, datalen) =>
             {
                 if (c != cmd) return;   // 板子打开时还发 CI_SetSysPram2
                 sent.WaitOne();
