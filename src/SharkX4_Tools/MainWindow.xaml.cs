@@ -66,10 +66,8 @@ namespace SharkX4_Tools
 
         private void Button_Click_2(object sender, RoutedEventArgs e)
         {
-            byte[] sendRevDatacache;
-            byte[] indatacache = new byte[1];
-            indatacache[0] = SGlobalVariable.ToolsVersion;
-            sendRevDatacache = indatacache;
+            byte[] sendRevDatacache = new byte[1];
+            sendRevDatacache[0] = SGlobalVariable.ToolsVersion;
             SGlobalVariable.mUsbCommunication.SenderPackToUsart(ref sendRevDatacache, SGlobalVariable.CI_SetSysPram1, 1);
         }
 
@@ -193,7 +191,6 @@ namespace SharkX4_Tools
             Int32 i;
             Boolean cmpSuccess = false;
             Int32 retry=30;
-            SGlobalVariable.mUsbCommunication.UpdateRecData = null;
             do
             {
                 SGlobalVariable.mUsbCommunication.UpdateRecData = null;
@@ -236,8 +233,6 @@ namespace SharkX4_Tools
             int MaxBytesWriteVal = 512;
 
             StopUpgrade = false;
-
-            String asd;
 
             UInt32 fw_beginaddr = 0;
             UInt32 fw_size = 0;
@@ -288,9 +283,8 @@ namespace SharkX4_Tools
                 Array.Copy(filestream_rec, 0, Fdata, writeLocation, writelong);
 
                 writeLocation += writelong;
-                W_Pos = (double)writeLocation / (double)fwdata.Length;
+                W_Pos = (double)writeLocation / fwdata.Length;
                 W_Pos *= 100;
-                asd = W_Pos.ToString("f1") + "%";
                 bw_UpdateFirmware.ReportProgress((int)W_Pos);
             }
 
@@ -299,7 +293,6 @@ namespace SharkX4_Tools
                 if (Fdata[i] != fwdata[i])
                 {
                     IsUpdateErr = true;
-                    i = Fdata.Length + 4;
                     return;
                 }
             }
@@ -310,9 +303,6 @@ namespace SharkX4_Tools
 
         private void bw_UpdateFw_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            int OK_NUM = 0, Err_Num = 0;
-
-
             try
             {
                 byte[] FW_FileData;
